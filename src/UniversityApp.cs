@@ -120,6 +120,8 @@ internal sealed class UniversityWindow:Form{
             // The state is saved before maximizing so that leaving full screen restores a normal
             // or maximized window as it was.
             restoreState=WindowState;
+            // An already maximized window would stay at working-area size, so it is made normal first.
+            WindowState=FormWindowState.Normal;
             FormBorderStyle=FormBorderStyle.None;
             WindowState=FormWindowState.Maximized;
         }else{
