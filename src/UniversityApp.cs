@@ -43,7 +43,7 @@ internal sealed class UniversityWindow:Form{
                     await web.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Notifications,origin,CoreWebView2PermissionState.Allow);
                     await web.CoreWebView2.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Geolocation,origin,CoreWebView2PermissionState.Allow);
                 }catch{}
-                web.CoreWebView2.PermissionRequested+=UniversityWindow.AllowTrustedPermission;
+                web.CoreWebView2.PermissionRequested+=AllowTrustedPermission;
                 web.CoreWebView2.NewWindowRequested+=OpenPopup;
                 web.CoreWebView2.NavigationCompleted+=Loaded;
                 web.CoreWebView2.DocumentTitleChanged+=delegate{Text=web.CoreWebView2.DocumentTitle;};
